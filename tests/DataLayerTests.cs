@@ -37,7 +37,7 @@ public class DbValidatorTests
     public void ReadsSchemaOfRecordset()
     {
         DbValidator v = new DbValidator("Select * From [Items]", TestDb.Connect(TestDb.Create()));
-        Assert.Equal(new[] { "ID", "Name", "Qty", "Price", "Made", "Active", "Size" }, v.ColumnNames);
+        Assert.Equal(new[] { "ID", "Name", "Qty", "Price", "Made", "Active", "Size", "Cat" }, v.ColumnNames);
         Assert.True(v.IsKeyColumn("ID"));
         Assert.False(v.IsKeyColumn("Name"));
         Assert.True(v.ColumnRequired("Name"));

@@ -8,9 +8,11 @@ static class TestDb
     static TestDb() { AccessStandIn.AccessFactory.Register(); }
 
     public const string Schema =
-        "create table [Items] ([ID] integer primary key autoincrement, [Name] varchar(10) not null, [Qty] int, [Price] double, [Made] datetime, [Active] bit, [Size] single);" +
+        "create table [Items] ([ID] integer primary key autoincrement, [Name] varchar(10) not null, [Qty] int, [Price] double, [Made] datetime, [Active] bit, [Size] single, [Cat] varchar(4));" +
         "create table [Parts] ([PartNo] varchar(10) not null primary key, [Descr] varchar(20) not null, [Qty] int);" +
-        "insert into [Parts] values ('A1', 'Bolt', 5), ('B2', 'Nut', 7);";
+        "insert into [Parts] values ('A1', 'Bolt', 5), ('B2', 'Nut', 7);" +
+        "create table [Categories] ([Descr] varchar(20), [Code] varchar(4) primary key);" +
+        "insert into [Categories] values ('Fasteners', 'F'), ('Tools', 'T');";
 
     public static string Create(string sql = Schema)
     {

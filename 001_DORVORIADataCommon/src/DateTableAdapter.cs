@@ -4,7 +4,7 @@ using System.Web.UI.WebControls;
 
 namespace DORVORIA.Data.Common
 {
-    class DateTableAdapter : TableAdapter, ITableAdapter
+    public class DateTableAdapter : TableAdapter, ITableAdapter
     {
         private const string JavaScriptValidateTemplate =
 "if (this.value == '') {return true;} " +

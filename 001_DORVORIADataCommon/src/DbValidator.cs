@@ -286,7 +286,7 @@ namespace DORVORIA.Data.Common {
                     return new BooleanTableAdapter(this, ColumnName);
                 case "System.DateTime":
                     return new DateTableAdapter(this, ColumnName);
-                case "System.Float":
+                case "System.Single":
                 case "System.Double":
                 case "System.Decimal":
                     return new FloatingTableAdapter(this, ColumnName);

@@ -66,7 +66,7 @@ namespace DORVORIA.Data.Common
             foreach (string s in LegalValues)
             {
                 ListItem li = new ListItem(s,s);
-                if (value.ToString().ToLower() == s.ToLower()) li.Selected = true;
+                if (value != null && value.ToString().ToLower() == s.ToLower()) li.Selected = true;
                 c.Items.Add(li);
             }
             return c;

@@ -106,7 +106,7 @@ namespace DORVORIA.Data.Common {
                     while (reader.Read()) {
                         string s = reader[valueIndex].ToString();
                         ListItem li = new ListItem(reader[0].ToString(), s);
-                        if (s.ToLower().Trim() == value.ToString().ToLower().Trim()) li.Selected = true;
+                        if (value != null && s.ToLower().Trim() == value.ToString().ToLower().Trim()) li.Selected = true;
                         list.Items.Add(li);
                     }
                     reader.Close();

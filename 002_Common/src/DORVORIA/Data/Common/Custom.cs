@@ -7,11 +7,11 @@ namespace DORVORIA.Data.Common
 {
 	public class CustomAdapters
 	{
+        [ThreadStatic]
         public static StringBuilder TypeList;
 		public static List<CustomAdapterInfo> GetAdapters(Assembly caller)
 		{
-			// Static and reset on every call, so concurrent scans overwrite each other's type
-			// list.
+			// One list per thread, reset on every call.
 			TypeList = new StringBuilder();
 			List<CustomAdapterInfo> retVal = new List<CustomAdapterInfo>();
 			// Look for all the types in the caller assmbly
@@ -111,14 +111,14 @@ namespace DORVORIA.Data.Common
 			ITableAdapter retVal = null;
 			try
 			{
-				// Any exception from the adapter's constructor arrives wrapped by reflection and
-				// is wrapped again here, so callers see the type name with the cause as inner
-				// exception.
+				// Any exception from the adapter's constructor arrives wrapped by reflection; it is
+				// unwrapped and wrapped again here, so callers see the type name with the cause as
+				// inner exception.
 				retVal = (ITableAdapter) info.Invoke(parms);
 			}
 			catch (Exception ee)
 			{
-				throw (new Exception (string.Format("Failed to instantiate custom adapter '{0}'", m_adapterType.Name), ee));
+				throw (new Exception (string.Format("Failed to instantiate custom adapter '{0}'", m_adapterType.Name), ee is TargetInvocationException ? ee.InnerException : ee));
 			}
 
 			return retVal;
