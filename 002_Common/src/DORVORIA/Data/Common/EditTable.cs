@@ -178,13 +178,16 @@ namespace DORVORIA.Data.Common {
                 if ( conn == null ) {
                     if ( ! OpenConnection() ) { // Get connection
                         conn = null;             // Don't use nonworker
+                        ShowErrorList();        // Report errors recorded
                         return ;                // Error already recorded
                     }
                     dataset.Tables.Clear();
                 }
                     // Now there is a connection - open local tables if needed
-                if ( ! Reload() )            // Reload fresh data
+                if ( ! Reload() ) {          // Reload fresh data
+                    ShowErrorList();        // Report errors recorded
                     return ;                // appropriate errors handled
+                }
                     // We have the latest data
                 DoFind();                   // start at findee if any
                 Populate();                 // Draw the table
@@ -195,7 +198,21 @@ namespace DORVORIA.Data.Common {
                     string.Format( 
                         "Unexpected error during refresh: '{0}'<br/>\r\n",
                         e.Message ) );
-                LastError = ErrorList.ToString();
+                ShowErrorList();
+            }
+        }
+
+        // Errors recorded in ErrorList become the last error and,
+        // if wanted, a row of their own
+        void ShowErrorList() {
+            LastError = ErrorList.ToString();
+            if ( ShowErrors ) {
+                TableRow tr = new TableRow();   // Make row
+                TableCell tc = new TableCell(); // And one cell
+                m_ErrorMessageStyle.SetStyle( tc ); // Set style
+                tc.Text = LastError;            // Show the messages
+                tr.Cells.Add(tc);
+                Rows.Add(tr);
             }
         }
  
@@ -685,7 +702,7 @@ namespace DORVORIA.Data.Common {
             }
         }
 
-        string findee = "";     // Last string to find to
+        string findee = null;   // Last string to find to
         int m_TableBorder = 1 ; // One pixel border - not in styles
         int m_RowsPerPage = 8 ; // Show $ rows after last headline
         bool m_AllowEdit = true ; // Allow edits
@@ -706,7 +723,7 @@ namespace DORVORIA.Data.Common {
         }
 
         // Adapters for custom data types
-        List<CustomAdapterInfo> CustomAdapterList;
+        List<CustomAdapterInfo> CustomAdapterList = new List<CustomAdapterInfo>();
         
 
         // Logical row being edited - not the same as the row displayed
@@ -733,12 +750,14 @@ namespace DORVORIA.Data.Common {
         void Repopulate() {
             CurrentRow = -1 ;       // Nothing selected
             m_StartingRow = 0 ;     // Start from top
+            ViewState["StartRow"] = m_StartingRow ;
         }
         
         // Create table from current data and table modification variables
         //
         void Populate() {
             Controls.Clear() ;                      // Remove any existing
+            ViewState["StartRow"] = m_StartingRow ; // Remembered for postbacks
             m_TableStyle.SetStyle(this);            // Set any style information
             totalColumns = columnNames.Length;      // Min # of columns
             TableRow tr;                            // Work row
