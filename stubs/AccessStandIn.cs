@@ -46,7 +46,7 @@ namespace AccessStandIn
 
         public AccessCommand(DbCommand sqliteCommand) { inner = sqliteCommand; }
 
-        public static string Translate(string sql)
+        static string Translate(string sql)
         {
             if (sql == null) return null;
             sql = DeleteStar.Replace(sql, "Delete From");
