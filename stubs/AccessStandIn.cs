@@ -1,10 +1,11 @@
 // Stand-in for the Microsoft Access database engine that the code reaches through the provider
 // name "System.Data.OleDb". No Access engine runs here, so this factory hands on to SQLite
-// (Mono.Data.Sqlite): connection, transaction, reader and data adapter are SQLite's own. Its
-// command only translates the Access SQL that the project sends and SQLite refuses. The
-// connection string is SQLite's ("Data Source=FILE"). Register it in the config of what runs
-// the code under the invariant name System.Data.OleDb, after removing Mono's own entry, and call
-// AccessFactory.Register() before the first connection.
+// (Mono.Data.Sqlite): transaction, reader and data adapter are SQLite's own. Its connection
+// hands every call on to SQLite's but names this factory as its provider, as an Access
+// connection names its own; its command only translates the Access SQL that the project sends
+// and SQLite refuses. The connection string is SQLite's ("Data Source=FILE"). Register it in
+// the config of what runs the code under the invariant name System.Data.OleDb, after removing
+// Mono's own entry, and call AccessFactory.Register() before the first connection.
 using System;
 using System.Configuration;
 using System.Data;
@@ -31,9 +32,36 @@ namespace AccessStandIn
             table.Rows.Add(config.Select("InvariantName = 'System.Data.OleDb'")[0].ItemArray);
         }
 
-        public override DbConnection CreateConnection() { return Sqlite.CreateConnection(); }
+        public override DbConnection CreateConnection() { return new AccessConnection(Sqlite.CreateConnection()); }
         public override DbCommand CreateCommand() { return new AccessCommand(Sqlite.CreateCommand()); }
         public override DbDataAdapter CreateDataAdapter() { return Sqlite.CreateDataAdapter(); }
+    }
+
+    // A SQLite connection whose provider is the stand-in.
+    public sealed class AccessConnection : DbConnection
+    {
+        internal readonly DbConnection Inner;
+
+        public AccessConnection(DbConnection sqliteConnection) { Inner = sqliteConnection; }
+
+        protected override DbProviderFactory DbProviderFactory { get { return AccessFactory.Instance; } }
+        public override string ConnectionString { get { return Inner.ConnectionString; } set { Inner.ConnectionString = value; } }
+        public override string Database { get { return Inner.Database; } }
+        public override string DataSource { get { return Inner.DataSource; } }
+        public override string ServerVersion { get { return Inner.ServerVersion; } }
+        public override ConnectionState State { get { return Inner.State; } }
+
+        public override void ChangeDatabase(string databaseName) { Inner.ChangeDatabase(databaseName); }
+        public override void Open() { Inner.Open(); }
+        public override void Close() { Inner.Close(); }
+        protected override DbTransaction BeginDbTransaction(IsolationLevel isolationLevel) { return Inner.BeginTransaction(isolationLevel); }
+        protected override DbCommand CreateDbCommand() { return new AccessCommand(Inner.CreateCommand()) { Connection = this }; }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing) Inner.Dispose();
+            base.Dispose(disposing);
+        }
     }
 
     // A SQLite command whose text is turned from Access's dialect into SQLite's.
@@ -43,6 +71,7 @@ namespace AccessStandIn
         static readonly Regex Identity = new Regex(@"@@IDENTITY\b", RegexOptions.IgnoreCase);
         static readonly Regex DateLiteral = new Regex(@"#([^#']+)#");
         readonly DbCommand inner;
+        DbConnection connection;
 
         public AccessCommand(DbCommand sqliteCommand) { inner = sqliteCommand; }
 
@@ -64,7 +93,11 @@ namespace AccessStandIn
         public override CommandType CommandType { get { return inner.CommandType; } set { inner.CommandType = value; } }
         public override UpdateRowSource UpdatedRowSource { get { return inner.UpdatedRowSource; } set { inner.UpdatedRowSource = value; } }
         public override bool DesignTimeVisible { get { return inner.DesignTimeVisible; } set { inner.DesignTimeVisible = value; } }
-        protected override DbConnection DbConnection { get { return inner.Connection; } set { inner.Connection = value; } }
+        protected override DbConnection DbConnection
+        {
+            get { return connection; }
+            set { connection = value; inner.Connection = value == null ? null : ((AccessConnection)value).Inner; }
+        }
         protected override DbTransaction DbTransaction { get { return inner.Transaction; } set { inner.Transaction = value; } }
         protected override DbParameterCollection DbParameterCollection { get { return inner.Parameters; } }
 

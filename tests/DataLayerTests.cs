@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Data.Common;
 using System.IO;
 using DORVORIA.Data.Common;
 using Xunit;
@@ -16,6 +17,27 @@ public class DataConnectionTests
         DataSet ds = new DataSet();
         conn.NewDataAdapter("Select * From [Parts] Order By [PartNo]").Fill(ds);
         Assert.Equal("Nut", ds.Tables[0].Rows[1]["Descr"]);
+    }
+
+    [Fact]
+    public void CallersOwnConnectionRunsStatements()
+    {
+        string db = TestDb.Create();
+        DbConnection connection = DbProviderFactories.GetFactory("System.Data.OleDb").CreateConnection();
+        connection.ConnectionString = "Data Source=" + db;
+        DataConnection conn = new DataConnection(connection);
+        conn.Open();
+        Assert.Equal(2L, Convert.ToInt64(conn.NewCommand("Select Count(*) From [Parts]").ExecuteScalar()));
+
+        SQLStatement stmt = new SQLStatement(conn, "Items");
+        stmt.AddInsertField("Name", "Widget");
+        Assert.True(stmt.Execute(), stmt.Error);
+        Assert.Equal("1", stmt.LastIdentity);
+
+        stmt = new SQLStatement(conn, "Items");
+        stmt.AddWhereField("ID", "1");
+        Assert.True(stmt.Execute(), stmt.Error);
+        Assert.Equal(0L, Convert.ToInt64(TestDb.Scalar(db, "Select Count(*) From [Items]")));
     }
 
     [Fact]

@@ -45,6 +45,7 @@ namespace DORVORIA.Data.Common
         {
             LocalConnection = false;
             conn = connection;
+            ProviderFactory = DbProviderFactories.GetFactory(connection);
         }
 
         public DbConnection Connection { get { return conn; } }
