@@ -1,4 +1,5 @@
 using System;
+using System.Text.RegularExpressions;
 using Xunit;
 
 public class EditTableTests
@@ -104,10 +105,20 @@ public class EditTablePageTests
     }
 
     [Fact]
+    public void CustomAdaptersSetLastShowInFirstView()
+    {
+        ExampleSite site = new ExampleSite(page => page.Replace("et.CallingAssembly = GetType().Assembly;", "")
+            .Replace("Order By [PartNo]\";", "Order By [PartNo]\"; et.CallingAssembly = GetType().Assembly;"));
+        Assert.Contains("<span>OS</span></td><td align=\"left\"><span>Fasteners</span>", site.Html);
+    }
+
+    [Fact]
     public void ShowsLoadErrorForMissingTable()
     {
         ExampleSite site = new ExampleSite(page => page.Replace("From [Parts] Order By", "From [Nowhere] Order By"));
         Assert.Contains("<td>Error creating validator: 'Error reading schema:", site.Html);
         Assert.Matches("<span id=\"lastError\"[^>]*>Error creating validator: 'Error reading schema: .*?no such table: Nowhere", site.Html);
+        string row = Regex.Match(site.Html, "<td>Error creating validator:.*?</td>", RegexOptions.Singleline).Value;
+        Assert.Single(Regex.Matches(row, "no such table: Nowhere"));
     }
 }

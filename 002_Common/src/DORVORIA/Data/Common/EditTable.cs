@@ -718,6 +718,7 @@ namespace DORVORIA.Data.Common {
         Assembly CallingAssembly {
             set {
                 CustomAdapterList = CustomAdapters.GetAdapters( value );
+                dataset.Tables.Clear();
                 Refresh();
             }
         }
@@ -1254,6 +1255,7 @@ namespace DORVORIA.Data.Common {
             if ( dataset.Tables.Count > 0 )     // If have some, don't grab again
                 return true;
             try {
+                conn.ClearError();
                 validator = new DbValidator( TableSQL , conn ) ;
                 if ( validator.HasError ) {
                     ErrorList.Append(
