@@ -83,7 +83,7 @@ namespace AccessStandIn
             return DateLiteral.Replace(sql, m =>
             {
                 DateTime t;
-                if (!DateTime.TryParse(m.Groups[1].Value, out t)) return m.Value;
+                if (!DateTime.TryParse(m.Groups[1].Value, CultureInfo.InvariantCulture, DateTimeStyles.None, out t)) return m.Value; // month first, as Access reads it
                 return "'" + t.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) + "'";
             });
         }

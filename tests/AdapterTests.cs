@@ -90,6 +90,9 @@ public class AdapterTests
         a = new FloatingTableAdapter(v, "Price", "0,2.5");
         a.SaveValue("3", out error);
         Assert.Equal("3 is not in valid range 0 - 2.5", error);
+        a = new FloatingTableAdapter(v, "Price", "0,0.1");
+        a.SaveValue("0.1", out error);
+        Assert.Equal("", error);
         Exception e = Assert.Throws<ArgumentException>(() => new FloatingTableAdapter(v, "Price", "0,x"));
         Assert.Equal("MaxValue 'x' is not a valid number", e.Message);
     }

@@ -1,6 +1,7 @@
 using System;
 using System.Data;
 using System.Data.Common;
+using System.Globalization;
 using System.IO;
 using DORVORIA.Data.Common;
 using Xunit;
@@ -106,7 +107,7 @@ public class DbValidatorTests
 
         s = "2026-03-04";
         Assert.True(v.ValueString("Made", ref s));
-        Assert.Equal("#" + new DateTime(2026, 3, 4).ToString() + "#", s);
+        Assert.Equal("#2026-03-04 00:00:00#", s);
 
         s = " ";
         Assert.True(v.ValueString("Qty", ref s));
@@ -116,14 +117,35 @@ public class DbValidatorTests
         Assert.False(v.WriteValueString("ID", ref s));
         Assert.False(conn.IsError);
 
-        s = "lots";
+        s = "lots < 6";
         Assert.False(v.ValueString("Qty", ref s));
-        Assert.Contains("[Qty]: Value 'lots' is not an integer", conn.Error);
+        Assert.Contains("[Qty]: Value 'lots < 6' is not an integer", conn.Error);
+        Assert.Contains("[Qty]: Value &#39;lots &lt; 6&#39; is not an integer", v.Error);
 
         conn.ClearError();
         s = "";
         Assert.False(v.ValueString("Name", ref s));
         Assert.Contains("[Name]: Column does not allow a null value", conn.Error);
+    }
+
+    [Fact]
+    public void FormatsNumbersAndDatesForSqlWhateverTheCulture()
+    {
+        DbValidator v = new DbValidator("Select * From [Items]", TestDb.Connect(TestDb.Create()));
+        CultureInfo culture = CultureInfo.CurrentCulture;
+        try
+        {
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            string s = "1,5";
+            Assert.True(v.ValueString("Price", ref s));
+            Assert.Equal("1.5", s);
+
+            CultureInfo.CurrentCulture = new CultureInfo("en-GB");
+            s = "05/12/2026";
+            Assert.True(v.ValueString("Made", ref s));
+            Assert.Equal("#2026-12-05 00:00:00#", s);
+        }
+        finally { CultureInfo.CurrentCulture = culture; }
     }
 }
 
@@ -152,10 +174,12 @@ public class SQLStatementTests
         Assert.False(stmt.Execute());
         Assert.Contains("Duplicate key value(s)", stmt.Error);
 
-        stmt = new SQLStatement(TestDb.Connect(db), "Parts");
+        DataConnection conn = TestDb.Connect(db);
+        stmt = new SQLStatement(conn, "Parts");
         stmt.AddInsertField("PartNo", "C3");
         Assert.False(stmt.Execute());
         Assert.Contains("Column [Descr] cannot be set to null", stmt.Error);
+        Assert.Equal(ConnectionState.Closed, conn.Connection.State);
         Assert.Equal(2L, Convert.ToInt64(TestDb.Scalar(db, "Select Count(*) From [Parts]")));
     }
 

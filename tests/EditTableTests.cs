@@ -45,8 +45,8 @@ public class EditTableEditingTests
     public void RefusesNonNumberInIntegerColumn()
     {
         site.Click("et$eRow0", "Edit");
-        site.Click("et$eUp0", "OK", "et$Edit1", "Bolt", "et$Edit2", "many");
-        Assert.Contains("Qty:many is not a valid integer", site.Html);
+        site.Click("et$eUp0", "OK", "et$Edit1", "Bolt", "et$Edit2", "many < 6");
+        Assert.Contains("Qty:many &lt; 6 is not a valid integer", site.Html);
         Assert.Equal("Hex bolt", site.Scalar("Select [Name] From [Parts] Where [PartNo]='P01'"));
     }
 
@@ -71,6 +71,11 @@ public class EditTableEditingTests
         site.Click("et$dRow0", "Delete");
         Assert.Equal(0L, Convert.ToInt64(site.Scalar("Select Count(*) From [Parts] Where [PartNo]='P01'")));
         Assert.Equal("P02", site.Keys()[0]);
+
+        site.Click("et$etNext", "Next");
+        site.Click("et$dRow1", "Delete");
+        Assert.Equal(0L, Convert.ToInt64(site.Scalar("Select Count(*) From [Parts] Where [PartNo]='P11'")));
+        Assert.Equal(18L, Convert.ToInt64(site.Scalar("Select Count(*) From [Parts]")));
     }
 
     [Fact]
@@ -79,6 +84,10 @@ public class EditTableEditingTests
         site.Click("et$etFind", "Find", "et$tFind", "P13");
         Assert.Equal("P13", site.Keys()[0]);
         Assert.Contains("etPrev", site.Html);
+
+        ExampleSite byName = new ExampleSite(page => page.Replace("Order By [PartNo]", "Order By [Name]"));
+        byName.Click("et$etFind", "Find", "et$tFind", "P13");
+        Assert.Equal("P13", byName.Keys()[0]);
     }
 
     [Fact]
@@ -110,6 +119,15 @@ public class EditTablePageTests
         ExampleSite site = new ExampleSite(page => page.Replace("et.CallingAssembly = GetType().Assembly;", "")
             .Replace("Order By [PartNo]\";", "Order By [PartNo]\"; et.CallingAssembly = GetType().Assembly;"));
         Assert.Contains("<span>OS</span></td><td align=\"left\"><span>Fasteners</span>", site.Html);
+    }
+
+    [Fact]
+    public void KeepsDatesUnderDayFirstCulture()
+    {
+        ExampleSite site = new ExampleSite(page => page.Replace("<%@ Page Language=\"C#\"", "<%@ Page Language=\"C#\" Culture=\"en-GB\""));
+        site.Click("et$eRow0", "Edit");
+        site.Click("et$eUp0", "OK", "et$Edit2", "7");
+        Assert.Equal(new DateTime(2026, 1, 5), site.Scalar("Select [Received] From [Parts] Where [PartNo]='P01'"));
     }
 
     [Fact]

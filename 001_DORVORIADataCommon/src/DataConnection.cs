@@ -162,7 +162,7 @@ namespace DORVORIA.Data.Common
         {
             get
             {
-                return Error.Replace("\r", "<br/>\r\n").Replace("\n", "");
+                return System.Web.HttpUtility.HtmlEncode(Error).Replace("\r", "<br/>\r\n").Replace("\n", "");
             }
         }
         /// <summary>
@@ -183,7 +183,7 @@ namespace DORVORIA.Data.Common
         {
             get
             {
-                return Warning.Replace("\r", "<br/>\r\n").Replace("\n", "");
+                return System.Web.HttpUtility.HtmlEncode(Warning).Replace("\r", "<br/>\r\n").Replace("\n", "");
             }
         }
 

@@ -9,7 +9,7 @@ namespace DORVORIA.Data.Common
         private const string JavaScriptValidateTemplate =
 "if (this.value == '') {return true;} " +
 "var d = new Date(this.value); " +
-"if (d.ToString=='Invalid Date') {alert('Invalid date');return false;} " +
+"if (d.toString()=='Invalid Date') {alert('Invalid date');return false;} " +
 "var min = new Date('{0}'); " +
 "var max = new Date('{1}'); " +
 "if (min>d | d>max){alert('Date out of range');return false;} " +
@@ -38,7 +38,7 @@ namespace DORVORIA.Data.Common
 
         private string DisplayedText(object value)
         {
-            if (value is DateTime) return ((DateTime)value).ToString("MM/dd/yyyy");
+            if (value is DateTime) return ((DateTime)value).ToString("d");
             value = value == null ? "" : value;
             return value.ToString().ToString();
         }

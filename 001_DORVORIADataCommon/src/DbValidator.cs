@@ -1,6 +1,7 @@
 using System;
 using System.Data;
 using System.Data.Common;
+using System.Globalization;
 using System.Web;
 using System.Web.UI;
 using System.Web.SessionState;
@@ -172,6 +173,10 @@ namespace DORVORIA.Data.Common {
                     }
                     Value = i32.ToString();  // output formatted number
                     break;
+                case "System.SByte":
+                case "System.UInt16":
+                case "System.UInt32":
+                case "System.UInt64":
                 case "System.Int64":
                     delimiter = "";   // integers are unquoted
                     string oldInt64 = Value;
@@ -188,7 +193,7 @@ namespace DORVORIA.Data.Common {
                 case "System.Boolean":
                     delimiter = "";   // booleans are unquoted
                     Value = Value.ToUpper();
-                    Value = Value[0] == 'T' || Value[0] == 'Y' ? "1" : "0";
+                    Value = Value[0] == 'T' || Value[0] == 'Y' || Value == "1" || Value == "ON" ? "1" : "0";
                     break;
                 case "System.DateTime":
                     delimiter = conn.DateDelimiter;
@@ -197,7 +202,7 @@ namespace DORVORIA.Data.Common {
                         FormatError(ColumnName, Value, " date/time");
                         return false;
                     }
-                    Value = t.ToString();  // output formatted date
+                    Value = t.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);  // output formatted date
                     break;
                 case "System.Single":   // .Net floating pt is 32/64 bits
                     delimiter = "";   // floats are unquoted
@@ -206,7 +211,7 @@ namespace DORVORIA.Data.Common {
                         FormatError(ColumnName, Value, " number");
                         return false;
                     }
-                    Value = flt.ToString();  // output formatted number
+                    Value = flt.ToString(CultureInfo.InvariantCulture);  // output formatted number
                     break;
                 case "System.Double":
                     delimiter = "";   // floats are unquoted
@@ -215,7 +220,7 @@ namespace DORVORIA.Data.Common {
                         FormatError(ColumnName, Value, "number");
                         return false;
                     }
-                    Value = dbl.ToString();  // output formatted number
+                    Value = dbl.ToString(CultureInfo.InvariantCulture);  // output formatted number
                     break;
                 case "System.Decimal":
                     delimiter = "";   // decimals are unquoted
@@ -224,7 +229,7 @@ namespace DORVORIA.Data.Common {
                         FormatError(ColumnName, Value, " decimal");
                         return false;
                     }
-                    Value = dec.ToString();  // output formatted number
+                    Value = dec.ToString(CultureInfo.InvariantCulture);  // output formatted number
                     break;
                 default:
                     conn.PostError(string.Format("Unrecognized data type '{0}'", dataType));

@@ -132,6 +132,7 @@ namespace DORVORIA.Data.Common
             {
                 if (SQLType == SQLTypes.Insert) throw new Exception("Cannot use Where clause with Insert SQL statement");
                 whereClause = new StringBuilder(value);
+                whereAnd = whereClause.Length > 0;
             }
         }
 
@@ -199,7 +200,7 @@ namespace DORVORIA.Data.Common
                         }
                     }
                 }
-                if (Error) return false;
+                if (Error) { conn.Close(); return false; }
             }
             try
             {

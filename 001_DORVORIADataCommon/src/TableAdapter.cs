@@ -1,5 +1,6 @@
 using System;
 using System.Data.Common;
+using System.Globalization;
 using System.IO;
 using System.Web;
 using System.Web.UI;
@@ -149,7 +150,7 @@ namespace DORVORIA.Data.Common {
                 if (!double.TryParse(args[0], out minValue)) throw new ArgumentException(string.Format("MinValue '{0}' is not a valid number", args[0]));
                 if (!double.TryParse(args[1], out maxValue)) throw new ArgumentException(string.Format("MaxValue '{0}' is not a valid number", args[1]));
             }
-            Validator = JavaScriptTemplate.Replace("{0}", minValue.ToString()).Replace("{1}", maxValue.ToString());
+            Validator = JavaScriptTemplate.Replace("{0}", minValue.ToString(CultureInfo.InvariantCulture)).Replace("{1}", maxValue.ToString(CultureInfo.InvariantCulture));
         }
 
         public FloatingTableAdapter(DbValidator validator, string ColumnName) : this(validator, ColumnName, null) { }
@@ -183,8 +184,8 @@ namespace DORVORIA.Data.Common {
             error = "";
             if (setting.Trim() == "") return "";
 
-            float n;
-            if (!float.TryParse(setting, out n)) {
+            double n;
+            if (!double.TryParse(setting, out n)) {
                 error = string.Format("{0} is not a valid number", setting);
             }
             else {

@@ -165,6 +165,11 @@ namespace DORVORIA.Data.Common {
             Refresh ();                     // Make table appear
         }
 
+        protected override void OnUnload (EventArgs e) {
+            if ( conn != null ) conn.Close( true ); // Release connection at end of request
+            base.OnUnload (e);
+        }
+
         // Redisplay the table.  Remove anything there, open the database
         // if not open, get the data, and redo the table.
         //
@@ -307,6 +312,7 @@ namespace DORVORIA.Data.Common {
                 if ( value != current ) {   // Skip if same as before
                     ViewState["Provider"] = value; // Record in view state
                     Repopulate();           // Restart things
+                    if ( conn != null ) conn.Close( true ); // Release old connection
                     conn = null;            // Get rid of old connection
                     Refresh();              // regen table
                 }
@@ -1062,7 +1068,7 @@ namespace DORVORIA.Data.Common {
                         if ( hi > lo && String.Compare( findee , (string) dataview[lo].Row.ItemArray[fieldnumber] ) > 0 )
                             found = hi ;   // Must all have been too low
                     }
-                    m_StartingRow = found ; // Do it
+                    m_StartingRow = found < dataview.Count ? datatable.Rows.IndexOf( dataview[found].Row ) : 0 ; // Do it, in table order
                 } // Found key column
             }
         } // DoFind
@@ -1147,7 +1153,7 @@ namespace DORVORIA.Data.Common {
                     if ( error == "" )
                         stmt.AddUpdateField( name , value ) ;
                     else {
-                        errorMessage.Append(name + ":" + error + "<br/>");
+                        errorMessage.Append(name + ":" + HttpUtility.HtmlEncode( error ) + "<br/>");
                         ColumnErrors[col] = true;
                     }
                 } // Only updateable fields
@@ -1192,7 +1198,7 @@ namespace DORVORIA.Data.Common {
                         if ( error == "" )
                             stmt.AddInsertField( name , value );
                         else {
-                            errorMessage.Append(name + ":" + error + "<br/>");
+                            errorMessage.Append(name + ":" + HttpUtility.HtmlEncode( error ) + "<br/>");
                             ColumnErrors[col] = true;
                         }
                     } // Only updateable fields
