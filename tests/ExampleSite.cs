@@ -14,6 +14,13 @@ public class ExampleSite
     public readonly string Database;
     public string Html { get; private set; }
 
+    // ASP.NET watches each domain's files with inotify instances, of which a user may hold only so
+    // many (often 128): more sites than that fail with an Error 500, so the sites' domains watch none
+    static ExampleSite()
+    {
+        Environment.SetEnvironmentVariable("MONO_MANAGED_WATCHER", "disabled");
+    }
+
     public ExampleSite(Func<string, string> editPage = null)
     {
         string bin = AppDomain.CurrentDomain.BaseDirectory;
